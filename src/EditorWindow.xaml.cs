@@ -1996,8 +1996,8 @@ public partial class EditorWindow
                 break;
             default:
                 // An unset Left or Top counts as 0.
-                double CL(DependencyObject o) { double v = Canvas.GetLeft(o); return double.IsNaN(v) ? 0 : v; }
-                double CT(DependencyObject o) { double v = Canvas.GetTop(o); return double.IsNaN(v) ? 0 : v; }
+                double CL(UIElement o) { double v = Canvas.GetLeft(o); return double.IsNaN(v) ? 0 : v; }
+                double CT(UIElement o) { double v = Canvas.GetTop(o); return double.IsNaN(v) ? 0 : v; }
                 Canvas.SetLeft(el, CL(el) + dx); Canvas.SetTop(el, CT(el) + dy);
                 break;
         }
