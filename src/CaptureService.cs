@@ -35,12 +35,19 @@ internal static class CaptureService
         }
     }
 
-    /// <summary>A frozen image of the desktop pixels in the rectangle (GDI).</summary>
+    /// <summary>The desktop pixels in the rectangle, copied by GDI into a 32-bit bitmap.</summary>
+    public static Drawing.Bitmap GrabBitmap(int x, int y, int w, int h)
+    {
+        var bitmap = new Drawing.Bitmap(w, h, Drawing.Imaging.PixelFormat.Format32bppArgb);
+        using var g = Drawing.Graphics.FromImage(bitmap);
+        g.CopyFromScreen(x, y, 0, 0, new Drawing.Size(w, h), Drawing.CopyPixelOperation.SourceCopy);
+        return bitmap;
+    }
+
+    /// <summary>A frozen image of the desktop pixels in the rectangle.</summary>
     public static BitmapSource Grab(int x, int y, int w, int h)
     {
-        using var bitmap = new Drawing.Bitmap(w, h, Drawing.Imaging.PixelFormat.Format32bppArgb);
-        using (var g = Drawing.Graphics.FromImage(bitmap))
-            g.CopyFromScreen(x, y, 0, 0, new Drawing.Size(w, h), Drawing.CopyPixelOperation.SourceCopy);
+        using var bitmap = GrabBitmap(x, y, w, h);
         var hBitmap = bitmap.GetHbitmap();
         try
         {

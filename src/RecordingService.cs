@@ -156,9 +156,7 @@ internal static class RecordingService
     /// <summary>The area's pixels, top-down BGRA rows of width × 4 bytes.</summary>
     private static byte[] GrabBgra(Int32Rect area)
     {
-        using var bitmap = new Drawing.Bitmap(area.Width, area.Height, Drawing.Imaging.PixelFormat.Format32bppArgb);
-        using (var g = Drawing.Graphics.FromImage(bitmap))
-            g.CopyFromScreen(area.X, area.Y, 0, 0, new Drawing.Size(area.Width, area.Height), Drawing.CopyPixelOperation.SourceCopy);
+        using var bitmap = CaptureService.GrabBitmap(area.X, area.Y, area.Width, area.Height);
         var data = bitmap.LockBits(new Drawing.Rectangle(0, 0, area.Width, area.Height),
             Drawing.Imaging.ImageLockMode.ReadOnly, Drawing.Imaging.PixelFormat.Format32bppArgb);
         try
