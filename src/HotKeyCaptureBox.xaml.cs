@@ -62,6 +62,7 @@ public partial class HotKeyCaptureBox : System.Windows.Controls.UserControl
         if (_listening) return;
         HideHint();
         _listening = true;
+        Focus();
         // 暂停 RegisterHotKey：否则当前已注册的组合键会被系统吞掉，WPF 收不到 KeyDown
         (System.Windows.Application.Current as App)?.SuspendHotkeys();
         // The hook callback is cleared in ExitListening; every exit path must go through it or the
@@ -71,7 +72,6 @@ public partial class HotKeyCaptureBox : System.Windows.Controls.UserControl
         Label.Foreground = BrushTextListening;
         Bd.BorderBrush = BrushBorderListening;
         Bd.Background = BrushBgNormal;
-        Focus();
     }
 
     private void ExitListening(bool cancel)
