@@ -19,12 +19,13 @@ public sealed record HotkeyBinding(uint VirtualKey, uint Modifiers)
     public static HotkeyBinding DefaultRegion { get; } = new(VkSnapshot, ModControl);
     public static HotkeyBinding DefaultRecord { get; } = new(VkSnapshot, ModShift);
 
-    /// <summary>"Ctrl+Shift+S", "Alt+PrtSc", "Home".</summary>
+    /// <summary>"Ctrl+Shift+S", "Alt+PrtSc", "Home"; "" when unassigned.</summary>
     [JsonIgnore]
     public string DisplayString
     {
         get
         {
+            if (VirtualKey == 0) return "";
             var s = "";
             if ((Modifiers & ModControl) != 0) s += "Ctrl+";
             if ((Modifiers & ModAlt) != 0) s += "Alt+";
