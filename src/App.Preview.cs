@@ -17,6 +17,7 @@ public partial class App
     {
         try
         {
+            output = System.IO.Path.GetFullPath(output);
             if (palette != null) ThemeManager.LockTo(palette);
             var sample = PreviewSamples.AppScreenshot(SettingsManager.Current.Language == "uk");
             switch (name)
@@ -43,7 +44,8 @@ public partial class App
                         editor.DemoTextAtZoom(double.Parse(name[5..], CultureInfo.InvariantCulture));
                     else editor.AddFeatureDemo(name);
                     await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ContextIdle);
-                    editor.SaveFlatForPreview(output);
+                    if (name == "qa") editor.SaveFlatForPreview(output);
+                    else SaveRendered(editor, output);
                     break;
             }
         }
