@@ -80,8 +80,8 @@ public partial class EditorWindow
             return;
         }
         // Bake into a TextBlock so the stored element matches what HitTestTextBlock and EditTextBlock expect,
-        // identical to the live preview — same ink color, same font size, same padding — so the commit
-        // doesn't visibly jump. The ink color is kept in the box's Tag while editing.
+        // identical to the live preview — same ink color, same font size, same padding, the mirror's
+        // width — so the commit doesn't visibly jump. The ink color is kept in the box's Tag while editing.
         var tbIdentity = new TextBlock
         {
             Text = tb.Text,
@@ -91,7 +91,7 @@ public partial class EditorWindow
             FontWeight = tb.FontWeight,
             Padding = tb.Padding,
             TextWrapping = TextWrapping.Wrap,
-            MaxWidth = tb.MaxWidth,
+            MaxWidth = Math.Max(20, tb.MaxWidth - TextBoxInset * 2),
             Effect = tb.Effect,
         };
         var block = tbIdentity;

@@ -2410,7 +2410,7 @@ public partial class EditorWindow
             FontWeight = block.FontWeight,
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
-            MaxWidth = block.MaxWidth > 0 ? block.MaxWidth : Math.Max(120, DrawingCanvas.ActualWidth - x - 12),
+            MaxWidth = block.MaxWidth > 0 ? block.MaxWidth + TextBoxInset * 2 : Math.Max(120, DrawingCanvas.ActualWidth - x - 12),
             MinWidth = 80,
             Padding = block.Padding,
             CaretBrush = block.Foreground,
