@@ -48,17 +48,18 @@ public partial class ToastWindow : Window
         CardBorder.MouseLeftButtonDown += Card_MouseDown;
         CardBorder.MouseMove += Card_MouseMove;
         CardBorder.MouseLeftButtonUp += Card_MouseUp;
-        // When capture is lost mid-swipe, MouseUp never arrives, so the card is returned to rest
-        // here.
-        CardBorder.LostMouseCapture += (_, _) => { if (_swiping) SnapBack(); };
+        // When capture is lost mid-swipe, MouseUp never arrives, so the swipe is disarmed and the
+        // card is returned to rest here.
+        CardBorder.LostMouseCapture += (_, _) => { _swipeArmed = false; if (_swiping) SnapBack(); };
         Thumbnail.MouseMove += Thumbnail_MouseMove;
         Thumbnail.MouseLeftButtonUp += (_, _) => _dragArmed = false;
         Thumbnail.Cursor = Cursors.Hand;
         Thumbnail.ToolTip = Loc.DragToShare;
         RootBorder.MouseEnter += (_, _) => { if (!_closing) _timer.Stop(); };
         // Mouse leave does not restart the countdown during a swipe, because the pointer can leave
-        // the card while it is being dragged.
-        RootBorder.MouseLeave += (_, _) => { if (!_closing && !_swiping) _timer.Start(); };
+        // the card while it is being dragged, nor while the path menu or a dialog is open; those
+        // restart it when they close.
+        RootBorder.MouseLeave += (_, _) => { if (!_closing && !_swiping && !_dialogOpen && !PathMenu.IsOpen) _timer.Start(); };
         DeleteChip.ToolTip = Loc.DeleteCapture;
         PathText.ToolTip = Loc.ToastPathTip;
         PathText.MouseEnter += (_, _) => PathText.TextDecorations = TextDecorations.Underline;
@@ -208,8 +209,8 @@ public partial class ToastWindow : Window
 
     async void MoveFile_Click(object sender, RoutedEventArgs e)
     {
-        PathMenu.IsOpen = false;
         _dialogOpen = true;
+        PathMenu.IsOpen = false;
         try
         {
             using var dlg = new Forms.FolderBrowserDialog
@@ -247,8 +248,8 @@ public partial class ToastWindow : Window
 
     async void SaveCopy_Click(object sender, RoutedEventArgs e)
     {
-        PathMenu.IsOpen = false;
         _dialogOpen = true;
+        PathMenu.IsOpen = false;
         try
         {
             var ext = Path.GetExtension(_filePath);
