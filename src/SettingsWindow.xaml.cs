@@ -5,8 +5,7 @@ using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using WpfFolderBrowser = System.Windows.Forms.FolderBrowserDialog;
-using WpfDialogResult = System.Windows.Forms.DialogResult;
+using Forms = System.Windows.Forms;
 
 namespace Lanverix;
 
@@ -119,8 +118,8 @@ public partial class SettingsWindow : Window
         TxtAlwaysWelcome.Text = Loc.AlwaysShowWelcome;
         TxtRememberTool.Text = Loc.RememberTool;
         DescHome.Text = Loc.WelcomeDescHome;
-        Desc1.Text = Loc.FullscreenCapture; Desc2.Text = Loc.ActiveWinCapture; Desc3.Text = Loc.RegionCapture;
-        Desc4.Text = Loc.RecordCapture; Desc5.Text = Loc.RecordAreaCapture;
+        DescFs.Text = Loc.FullscreenCapture; DescAw.Text = Loc.ActiveWinCapture; DescReg.Text = Loc.RegionCapture;
+        DescRec.Text = Loc.RecordCapture; DescRecArea.Text = Loc.RecordAreaCapture;
         ThemeSectionLabel.Text = Loc.ThemeLabel;
         TxtThemeGlass.Text = Loc.ThemeGlass;
         TxtThemePaper.Text = Loc.ThemePaper;
@@ -204,13 +203,13 @@ public partial class SettingsWindow : Window
 
     private void Browse_Click(object sender, RoutedEventArgs e)
     {
-        using var dialog = new WpfFolderBrowser
+        using var dialog = new Forms.FolderBrowserDialog
         {
             Description = "Choose where AuroShot saves screenshots",
             SelectedPath = _selectedFolder,
             UseDescriptionForTitle = true
         };
-        if (dialog.ShowDialog() == WpfDialogResult.OK)
+        if (dialog.ShowDialog() == Forms.DialogResult.OK)
         {
             _selectedFolder = dialog.SelectedPath;
             FolderPathText.Text = _selectedFolder;
