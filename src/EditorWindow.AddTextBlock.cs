@@ -82,7 +82,7 @@ public partial class EditorWindow
         // Bake into a TextBlock so the stored element matches what HitTestTextBlock and EditTextBlock expect,
         // identical to the live preview — same ink color, same font size, same padding, the mirror's
         // width — so the commit doesn't visibly jump. The ink color is kept in the box's Tag while editing.
-        var tbIdentity = new TextBlock
+        var block = new TextBlock
         {
             Text = tb.Text,
             Foreground = tb.Tag as Brush ?? tb.Foreground,
@@ -94,7 +94,6 @@ public partial class EditorWindow
             MaxWidth = Math.Max(20, tb.MaxWidth - TextBoxInset * 2),
             Effect = tb.Effect,
         };
-        var block = tbIdentity;
         double x = Canvas.GetLeft(tb), y = Canvas.GetTop(tb);
         // Removed before the block is added, so the canvas never holds both.
         DrawingCanvas.Children.Remove(tb);
