@@ -1564,7 +1564,7 @@ public partial class EditorWindow
         }
 
         // No stray micro-stroke from a click (without drag) — remove
-        if (_dragging && (_currentShape ?? (UIElement)_currentPen) is { } growing && IsDegenerate(growing))
+        if (_dragging && (_currentShape ?? _currentPen) is { } growing && IsDegenerate(growing))
         {
             // Removes a shape or stroke too small to see, together with its undo step.
             DrawingCanvas.Children.Remove(growing);
@@ -2456,9 +2456,9 @@ public partial class EditorWindow
         {
             // The system resize plus fixed frame widths, per side. The overhang changes with DPI
             // and system settings.
-            double per = SystemParameters.ResizeFrameVerticalBorderWidth + SystemParameters.FixedFrameVerticalBorderWidth;
-            double tb = SystemParameters.ResizeFrameHorizontalBorderHeight + SystemParameters.FixedFrameHorizontalBorderHeight;
-            RootGrid.Margin = new Thickness(per, tb, per, tb);
+            double insetX = SystemParameters.ResizeFrameVerticalBorderWidth + SystemParameters.FixedFrameVerticalBorderWidth;
+            double insetY = SystemParameters.ResizeFrameHorizontalBorderHeight + SystemParameters.FixedFrameHorizontalBorderHeight;
+            RootGrid.Margin = new Thickness(insetX, insetY, insetX, insetY);
         }
         else RootGrid.Margin = new Thickness(0);
     }
@@ -2638,12 +2638,12 @@ public partial class EditorWindow
                 a.X1 = p[0]; a.Y1 = p[1]; a.X2 = p[2]; a.Y2 = p[3]; break;
             case Line l when pos is double[] p:
                 l.X1 = p[0]; l.Y1 = p[1]; l.X2 = p[2]; l.Y2 = p[3]; break;
-            case Path p when pos is double[] p2:
+            case Path path when pos is double[] p:
                 // Always replaced with a new transform, so the snapshot's values stay apart from
                 // later moves.
-                p.RenderTransform = new TranslateTransform(p2[0], p2[1]); break;
-            case UIElement u when pos is double[] a:
-                Canvas.SetLeft(u, a[0]); Canvas.SetTop(u, a[1]); break;
+                path.RenderTransform = new TranslateTransform(p[0], p[1]); break;
+            case UIElement u when pos is double[] p:
+                Canvas.SetLeft(u, p[0]); Canvas.SetTop(u, p[1]); break;
         }
     }
 
@@ -2839,8 +2839,8 @@ public partial class EditorWindow
         {
             if (!IsGlowable(child)) continue;
             // IsGlowable has already confirmed this is a FrameworkElement.
-            if ((FrameworkElement)child is var fe)
-                fe.Effect = on ? MakeGlow(AnnoColor(fe)) : (fe is TextBlock t ? TextOutline.MakeShadow(t.FontSize) : null);
+            var fe = (FrameworkElement)child;
+            fe.Effect = on ? MakeGlow(AnnoColor(fe)) : (fe is TextBlock t ? TextOutline.MakeShadow(t.FontSize) : null);
         }
     }
 
@@ -2853,7 +2853,7 @@ public partial class EditorWindow
         int w = _originalBitmap.PixelWidth, h = _originalBitmap.PixelHeight;
         // Canvas drawing space is DIPs (= image px / DPI), not the pixel count —
         // scale the canvas up to the bitmap's pixel size when rendering.
-        double cssW = DrawingCanvas.ActualWidth, cssH = DrawingCanvas.ActualHeight;
+        double dipW = DrawingCanvas.ActualWidth, dipH = DrawingCanvas.ActualHeight;
         // Rendered at 96 DPI so one unit is one pixel. The canvas is scaled below to match.
         var rtb = new RenderTargetBitmap(w, h, 96, 96, PixelFormats.Pbgra32);
         var dv = new DrawingVisual();
@@ -2861,10 +2861,10 @@ public partial class EditorWindow
         using (var dc = dv.RenderOpen()) dc.DrawImage(_originalBitmap, new Rect(0, 0, w, h));
         rtb.Render(dv);
         // An unsized canvas skips the annotation pass and saves the plain screenshot.
-        if (cssW > 0 && cssH > 0)
+        if (dipW > 0 && dipH > 0)
         {
             // Canvas DIPs to output pixels. At 1.5 scale a 1920 DIP canvas fills 2880 pixels.
-            var scale = new System.Windows.Media.ScaleTransform(w / cssW, h / cssH);
+            var scale = new System.Windows.Media.ScaleTransform(w / dipW, h / dipH);
             // The scale is applied through the layout transform for the render and undone in the
             // finally block, so the window's layout is left as it was.
             DrawingCanvas.LayoutTransform = scale;
@@ -2876,9 +2876,9 @@ public partial class EditorWindow
             {
                 // Runs even if the render throws, so the canvas is never left scaled.
                 DrawingCanvas.LayoutTransform = Transform.Identity;
-                DrawingCanvas.Width = cssW; DrawingCanvas.Height = cssH;
-                DrawingCanvas.Measure(new Size(cssW, cssH));
-                DrawingCanvas.Arrange(new Rect(0, 0, cssW, cssH));
+                DrawingCanvas.Width = dipW; DrawingCanvas.Height = dipH;
+                DrawingCanvas.Measure(new Size(dipW, dipH));
+                DrawingCanvas.Arrange(new Rect(0, 0, dipW, dipH));
             }
         }
         // The caller saves or copies it.

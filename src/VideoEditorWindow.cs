@@ -622,9 +622,9 @@ public partial class VideoEditorWindow : Window
         {
             // A maximized frameless window extends past the work area by the frame thickness, so
             // the content is inset by that amount.
-            var invModX = SystemParameters.ResizeFrameVerticalBorderWidth + SystemParameters.FixedFrameVerticalBorderWidth;
-            var invModY = SystemParameters.ResizeFrameHorizontalBorderHeight + SystemParameters.FixedFrameHorizontalBorderHeight;
-            RootGrid.Margin = new Thickness(invModX, invModY, invModX, invModY);
+            var insetX = SystemParameters.ResizeFrameVerticalBorderWidth + SystemParameters.FixedFrameVerticalBorderWidth;
+            var insetY = SystemParameters.ResizeFrameHorizontalBorderHeight + SystemParameters.FixedFrameHorizontalBorderHeight;
+            RootGrid.Margin = new Thickness(insetX, insetY, insetX, insetY);
         }
         else
         {
