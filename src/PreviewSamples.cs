@@ -83,11 +83,11 @@ internal static class PreviewSamples
                 {
                     dc.DrawRoundedRectangle(accent, null, new Rect(270, y, 22, 22), 6, 6);
                     // спрощена галочка
-                    var p5 = new Pen(Brushes.White, 2.2) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
+                    var checkPen = new Pen(Brushes.White, 2.2) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
                     // The check mark is two strokes meeting at (279.5, y+15.5) inside the 22-unit
                     // box at x 270.
-                    dc.DrawLine(p5, new Point(275.5, y + 11.5), new Point(279.5, y + 15.5));
-                    dc.DrawLine(p5, new Point(279.5, y + 15.5), new Point(286.5, y + 7));
+                    dc.DrawLine(checkPen, new Point(275.5, y + 11.5), new Point(279.5, y + 15.5));
+                    dc.DrawLine(checkPen, new Point(279.5, y + 15.5), new Point(286.5, y + 7));
                 }
                 else dc.DrawRoundedRectangle(Brushes.White, new Pen(B("#C5C9D3"), 1.5), new Rect(270, y, 22, 22), 6, 6);
                 T(dc, tasks[i], 306, y - 1, 17, ink);
@@ -97,7 +97,7 @@ internal static class PreviewSamples
             Card(dc, 860, 84, 380, 200, line);
             // аватар
             dc.DrawEllipse(new LinearGradientBrush(Color.FromRgb(0xFF, 0x2B, 0x9B), Color.FromRgb(0x5A, 0x4E, 0xFF), 90), null, new Point(908, 132), 24, 24);
-            T(dc, "AM", 895, 122, 15, (SolidColorBrush)Brushes.White, SemiBold);
+            T(dc, "AM", 895, 122, 15, Brushes.White, SemiBold);
             T(dc, "Alex Morgan", 946, 110, 18, ink, SemiBold);
             T(dc, uk ? "Керівник продукту" : "Product lead", 946, 136, 14, mute);
             T(dc, uk ? "Пошта" : "Email", 884, 178, 14, mute);
