@@ -41,7 +41,7 @@ public partial class MiniToastWindow : Window
             elapsed += 50;
             // Progress runs from 0 to 1 over 3000 ms in 50 ms ticks; at 1500 ms the bar is half
             // the card width.
-            double progress = Math.Min(elapsed / 3000.0, 1.0);
+            double progress = Math.Min(elapsed / (AutoCloseSec * 1000), 1.0);
 
             ProgressBar.Width = CardStack.ActualWidth * (1.0 - progress);
 
