@@ -21,11 +21,10 @@ internal static class HotkeyRules
                 return Loc.HotkeyDuplicate;
 
         // Ctrl alone plus one of the standard editing keys.
-        const uint MOD_CTRL = 2;
-        uint[] wantVks = { 67, 86, 88, 90, 89, 65, 83 }; // C,V,X,Z,Y,A,S
+        uint[] reservedVks = { 67, 86, 88, 90, 89, 65, 83 }; // C,V,X,Z,Y,A,S
         // The check is an exact match on Ctrl with no other modifier, so Ctrl+Shift+C, for
         // example, is still allowed.
-        if (b.Modifiers == MOD_CTRL && System.Array.IndexOf(wantVks, b.VirtualKey) >= 0)
+        if (b.Modifiers == HotkeyBinding.ModControl && System.Array.IndexOf(reservedVks, b.VirtualKey) >= 0)
             return Loc.HotkeyReserved;
 
         return null;
